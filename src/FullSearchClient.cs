@@ -560,10 +560,9 @@ namespace SchedulingClientAdapter
                 {
                     modalityScheduleRows = tempModalityScheduleRows.Where(row => spsCodesKeys.Contains(row.SPS_CODE_KEY) && modality == row.MODALITY_KEY && row.PRIORITY != -1).ToList();
                 }
-                // A modality qualifies only when it has a matching row for every requested code.
-                // Duplicate codes in spsCodes raise the count without adding rows, so such
-                // requests match no modality.
-                if (modalityScheduleRows.Count == spsCodes.Count())
+                // A modality qualifies only when it has a matching row for every distinct
+                // requested code.
+                if (modalityScheduleRows.Count == spsCodesKeys.Distinct().Count())
                 {
                     // The combined priority is the sum over the procedures, e.g. priorities 1 and
                     // 2 give 3; a lower sum is searched first.

@@ -26,7 +26,7 @@ namespace SchedulingClientAdapter {
 
 		/// <summary>
 		/// Overloads that pass no modality list set UseModalitySubset false and Modalities null;
-		/// the facility grouping below still walks that list.
+		/// the facility grouping below then groups the modalities the schedule rows yield.
 		/// </summary>
 		public override FullSearch GetFullSearch(decimal[] SPSCode, decimal SchedulingGroupKey, DataSet msg, bool overrideSchedulingPriority, SystemConfiguration conf) {
 			return GetFullSearch(SPSCode, SchedulingGroupKey, msg, null, false, new List<ScheduleAptItem>(), overrideSchedulingPriority, true, conf);
@@ -100,10 +100,10 @@ namespace SchedulingClientAdapter {
 				}
 			}
 
-			// Groups the requested modalities by parent facility, so Modalities must not be null
-			// even when UseModalitySubset is false.
+			// Groups the requested modalities by parent facility; with no list, those that the
+			// schedule rows yielded.
 			Dictionary<decimal, List<decimal>> facilitiesWithModalities = new Dictionary<decimal, List<decimal>>();
-			foreach (decimal mod in Modalities) {
+			foreach (decimal mod in Modalities ?? modalitiesSchedulableForSPS.Keys.ToArray()) {
 				decimal facilityKey = Utils.DataSet.ModalityLocation.GetParentFacilityKey(mod);
 				if (!facilitiesWithModalities.ContainsKey(facilityKey)) facilitiesWithModalities[facilityKey] = new List<decimal>();
 				facilitiesWithModalities[facilityKey].Add(mod);
@@ -208,10 +208,10 @@ namespace SchedulingClientAdapter {
 					SchedulerHelperClient.GetScheduleForDay(CurrDate, templateVersionKey, Schema, (ScheduleTemplate)dataSets.ScheduleTemplateSet, schedule, aiDictDaysInAdvance, aiDictNextDays, dayExceptions, ex, conf, dataSets.TemplateVersionItemForModalities, dataSets.TemplateVersionItemForResources);
 				}
 
-				// The signature for a day comes from modSigSet when present; otherwise
-				// EmptySignature is appended so each day still adds a block in order.
+				// The signature for a day comes from modSigSet when present, less the appointments
+				// to ignore; otherwise EmptySignature is appended so each day still adds a block in order.
 				if (modSigSet.ContainsKey(CurrDate) && modSigSet[CurrDate].ContainsKey(Modality)) {
-					sign = SearchHelper.ConvertStringToSignature(modSigSet[CurrDate][Modality]);
+					sign = SchedulerHelperClient.RemoveAppointmentsFromSignature(SearchHelper.ConvertStringToSignature(modSigSet[CurrDate][Modality]), appointmentsToIgnoreToday ?? []);
 				} else {
 					sign = SchedulerHelperClient.EmptySignature;
 				}
@@ -295,7 +295,7 @@ namespace SchedulingClientAdapter {
 
 				byte[] sign;
 				if (resourceSignatureSet.ContainsKey(CurrDate) && resourceSignatureSet[CurrDate].ContainsKey(resourcePersonKey)) {
-					sign = SearchHelper.ConvertStringToSignature(resourceSignatureSet[CurrDate][resourcePersonKey]);
+					sign = SchedulerHelperClient.RemoveAppointmentsFromSignature(SearchHelper.ConvertStringToSignature(resourceSignatureSet[CurrDate][resourcePersonKey]), appointmentsToIgnoreToday ?? []);
 				}
 				else {
 					sign = SchedulerHelperClient.EmptySignature;

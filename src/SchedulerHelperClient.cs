@@ -28,10 +28,9 @@ namespace SchedulingClientAdapter
         /// </summary>
         public static byte[] EmptySignature = new byte[1440 / 2];
         /// <summary>
-        /// Key is the SPS code key text followed straight away by the modality key text. Because
-        /// there is no separator, different pairs such as 1 and 23 and 12 and 3 give the same key
-        /// "123". The dictionary is static and has no lock, and nothing shown ever takes entries
-        /// out of it.
+        /// Key is the SPS code key text and the modality key text joined by "|", so pairs such as
+        /// 1 and 23 and 12 and 3 keep apart. The dictionary is static and has no lock, and nothing
+        /// shown ever takes entries out of it.
         /// </summary>
         private static Dictionary<string, decimal> mModalityDurationBySPSKeyandModaity = new Dictionary<string, decimal>();
 
@@ -118,7 +117,7 @@ namespace SchedulingClientAdapter
 
             // if modalityKey = -1 it means a modality was not selected so we use look up the SPS - duration value
             // If it is  not equal to -1 we look up to see if the duration value exists in the ModalityDuration table.
-            if (modalityKey == decimal.MinusOne || !mModalityDurationBySPSKeyandModaity.ContainsKey(sps.ToString() + modalityKey.ToString()))
+            if (modalityKey == decimal.MinusOne || !mModalityDurationBySPSKeyandModaity.ContainsKey(sps.ToString() + "|" + modalityKey.ToString()))
             {
                 // if the durations are null then set the duration to min.
                 if (SpsDetailRow.IsDURATIONNull())
@@ -146,9 +145,9 @@ namespace SchedulingClientAdapter
             }
             else  //Fetch duration from modality cache as it contains the values. 
             {
-                // On a cache hit the percent modifier is not applied again, so a hit can return
-                // less than the first call did for the same pair.
-                calculatedDuration = mModalityDurationBySPSKeyandModaity[sps.ToString() + modalityKey.ToString()];
+                // The cache holds the base duration, so the percent modifier is applied here too.
+                calculatedDuration = mModalityDurationBySPSKeyandModaity[sps.ToString() + "|" + modalityKey.ToString()];
+                ApplyDurationPercentModifier(ref calculatedDuration, sps, StudyDurationPercentModifier, sequence, SpsDetail);
 
                 if (!SpsDetailRow.IsDURATION_MODIFIERNull())
                     calculatedDuration += SpsDetailRow.DURATION_MODIFIER;
@@ -180,7 +179,7 @@ namespace SchedulingClientAdapter
             decimal ret = MinimumStudyDuration;
             // This stores a result only once per pair, so a change to the override or SPS code
             // tables later is not picked up while the process runs.
-            if (!mModalityDurationBySPSKeyandModaity.ContainsKey(spsKey.ToString() + modalityKey.ToString()))
+            if (!mModalityDurationBySPSKeyandModaity.ContainsKey(spsKey.ToString() + "|" + modalityKey.ToString()))
             {
                 ModalityDuration.MODALITY_DURATION_OVERRIDERow[] modalityDurations =
                     (ModalityDuration.MODALITY_DURATION_OVERRIDERow[])md.MODALITY_DURATION_OVERRIDE.Select(
@@ -206,9 +205,9 @@ namespace SchedulingClientAdapter
                 // Add throws if the key is already present, so two threads filling the same pair
                 // at once can fail here. The cached value is only the base duration; the percent
                 // modifier is applied to a copy after this.
-                mModalityDurationBySPSKeyandModaity.Add(spsKey.ToString() + modalityKey.ToString(), ret);
+                mModalityDurationBySPSKeyandModaity.Add(spsKey.ToString() + "|" + modalityKey.ToString(), ret);
             }
-            return mModalityDurationBySPSKeyandModaity[spsKey.ToString() + modalityKey.ToString()];
+            return mModalityDurationBySPSKeyandModaity[spsKey.ToString() + "|" + modalityKey.ToString()];
         }
 
         public static void ApplyDurationPercentModifier(ref decimal duration, decimal spsKey, decimal StudyDurationPercentModifier, string sequence, SPSDetail spd)
