@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using Velneto.RISr2.Configuration;
 using SchedulingDataModel.DataModel;
 using SchedulingDataModel.DataModel.SearchDM;
@@ -26,8 +27,6 @@ namespace Scheduling.DataModel.Adapters
 
 namespace SchedulingDataModel.DataModel.Adapter
 {
-    using System.Data;
-
     /// <summary>
     /// Builds the search state for a set of requested procedures.
     /// </summary>

@@ -14,9 +14,9 @@ namespace SchedulingDataModel.DataModel
             Modality = modality;
         }
 
-        public DateTime StartTime { get; set; }
-        public int Duration { get; set; }
-        public decimal Modality { get; set; }
+        public DateTime StartTime { get; }
+        public int Duration { get; }
+        public decimal Modality { get; }
         public DateTime EndTime => StartTime.AddMinutes(Duration);
     }
 
