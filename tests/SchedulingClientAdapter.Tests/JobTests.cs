@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Linq;
-using SchedulingClientAdapter;
 using SchedulingDataModel.DataModel;
 using SchedulingDataModel.DataModel.SearchDM;
 using Scheduling.DataModel.Adapters;

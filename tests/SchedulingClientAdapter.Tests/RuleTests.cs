@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Linq;
-using SchedulingClientAdapter;
-using SchedulingDataModel.DataModel;
 using SchedulingDataModel.DataModel.SearchDM;
 using Scheduling.DataModel.SearchDM;
 using Velneto.RISr2.Configuration;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
-using SchedulingClientAdapter;
 using SchedulingDataModel.DataModel;
 using SchedulingDataModel.DataModel.SearchDM;
 using Scheduling.DataModel.Adapters;
