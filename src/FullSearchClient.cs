@@ -323,7 +323,7 @@ namespace SchedulingClientAdapter
             // The appointment conflict check is ran by the upper layers of the system. Furthermore, for the purposes of the upper layers, we can base our
             // appointment checks on START DATETIME only.
             if (mConflictingItems != null)
-                listConflictItems = mConflictingItems;
+                listConflictItems = new List<ScheduleAptItem>(mConflictingItems);
             else
             {
                 PatientFutureExams patientFutureExams = ((ServiceWse)RISDataStore.getInstance()).getPatientsFutureExams(patientKey);

@@ -134,9 +134,9 @@ namespace SchedulingClientAdapter {
 			if (modrow.ACTIVE.ToUpper().Equals("Y")) {
 				DateTime startDate = modrow.OPEN_DATE;
 				DateTime endDate = modrow.IsCLOSE_DATENull() ? DateTime.MaxValue : modrow.CLOSE_DATE;
-				// Both bounds are exclusive: a date equal to OPEN_DATE or CLOSE_DATE counts as
-				// closed. A null CLOSE_DATE means no end.
-				modalityIsOpen = CurrDate.CompareTo(startDate) > 0 && CurrDate.CompareTo(endDate) < 0;
+				// OPEN_DATE is the first open day and CLOSE_DATE the first closed one. A null
+				// CLOSE_DATE means no end.
+				modalityIsOpen = CurrDate.CompareTo(startDate) >= 0 && CurrDate.CompareTo(endDate) < 0;
 			}
 			else {
 				modalityIsOpen = false;

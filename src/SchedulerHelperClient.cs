@@ -29,21 +29,22 @@ namespace SchedulingClientAdapter
         public static byte[] EmptySignature = new byte[1440 / 2];
         /// <summary>
         /// Key is the SPS code key text and the modality key text joined by "|", so pairs such as
-        /// 1 and 23 and 12 and 3 keep apart. The dictionary is static and has no lock, and nothing
-        /// shown ever takes entries out of it.
+        /// 1 and 23 and 12 and 3 keep apart. The dictionary is static and safe for threads, and
+        /// nothing shown ever takes entries out of it.
         /// </summary>
-        private static Dictionary<string, decimal> mModalityDurationBySPSKeyandModaity = new Dictionary<string, decimal>();
+        private static ConcurrentDictionary<string, decimal> mModalityDurationBySPSKeyandModaity = new ConcurrentDictionary<string, decimal>();
 
         #region Internal Cache
         /// <summary>
         /// A value type whose fields are compared one by one, so two keys with the same day,
-        /// version and scheme land in the same cache slot.
+        /// version, scheme and kind land in the same cache slot.
         /// </summary>
         private struct CacheKeyHelper
         {
             public short Day;
             public decimal TemplateVer;
             public decimal Schema;
+            public bool ForResources;
         }
         private static ConcurrentDictionary<CacheKeyHelper, DataRow[]> mCache = new ConcurrentDictionary<CacheKeyHelper, DataRow[]>();
         private static DateTime mStoredLastLookupUpdateDate = DateTime.Now;
@@ -202,10 +203,9 @@ namespace SchedulingClientAdapter
                         ret = codeRow.DURATION;
                 }
 
-                // Add throws if the key is already present, so two threads filling the same pair
-                // at once can fail here. The cached value is only the base duration; the percent
-                // modifier is applied to a copy after this.
-                mModalityDurationBySPSKeyandModaity.Add(spsKey.ToString() + "|" + modalityKey.ToString(), ret);
+                // If another thread filled the same pair first, TryAdd keeps that entry. The cached
+                // value is only the base duration; the percent modifier is applied to a copy after this.
+                mModalityDurationBySPSKeyandModaity.TryAdd(spsKey.ToString() + "|" + modalityKey.ToString(), ret);
             }
             return mModalityDurationBySPSKeyandModaity[spsKey.ToString() + "|" + modalityKey.ToString()];
         }
@@ -251,7 +251,8 @@ namespace SchedulingClientAdapter
             CacheKeyHelper cacheKey = new CacheKeyHelper { Day = Day, TemplateVer = TemplateVer, Schema = Schema };
 
             //When Schema is -1, the cache key uses the scheme configured in scheduleTemplateDefaultScheme
-            //of the system configuration.
+            //of the system configuration, marked as a resource key so that it keeps apart from a
+            //modality's items in that scheme.
             if (Schema.Equals((decimal)-1))
             {
                 if (internalCacheLogger.IsDebugEnabled)
@@ -261,6 +262,7 @@ namespace SchedulingClientAdapter
 
                 decimal schemaKey = (decimal)((Velneto.RISr2.Configuration.SystemConfiguration)GUIConfiguration.getInstance()).scheduleTemplateDefaultScheme;
                 cacheKey.Schema = schemaKey;
+                cacheKey.ForResources = true;
             }
 
             if (internalCacheLogger.IsDebugEnabled)
@@ -430,7 +432,8 @@ namespace SchedulingClientAdapter
                     #endregion
 
                     #region Remove available entries from availability cache
-                    foreach (CacheKeyHelper key in listKeysToDelete)
+                    // Each changed day, version and scheme drops the resource entry of that scheme too.
+                    foreach (CacheKeyHelper key in listKeysToDelete.Concat(listKeysToDelete.Select(key => key with { ForResources = true })))
                     {
                         if (mCache.ContainsKey(key))
                         {
@@ -446,14 +449,14 @@ namespace SchedulingClientAdapter
                         }
                     }
                     #endregion
-                }
 
-                // The stored date and template copy move forward even when the delta is null, so
-                // changes in that delta are never purged.
-                mStoredLastLookupUpdateDate = mLastLookupUpdateDate;
-                // The stored copy is replaced only after the deleted keys have been resolved,
-                // because resolving them needs the old rows.
-                mScheduleTemplateItemTable = mst;
+                    // The stored date and template copy move forward only with a delta, so a
+                    // missing one is asked for again on the next call.
+                    mStoredLastLookupUpdateDate = mLastLookupUpdateDate;
+                    // The stored copy is replaced only after the deleted keys have been resolved,
+                    // because resolving them needs the old rows.
+                    mScheduleTemplateItemTable = mst;
+                }
             }
         }
 
@@ -484,7 +487,7 @@ namespace SchedulingClientAdapter
         /// <summary>
         /// Returns the first version, taken in DEFAULT_VERSION order, that has an enabled range
         /// covering the date's month and day, or -1 if none does. Only month and day are compared,
-        /// placed in the year of the range's FROM_DATE.
+        /// placed in the year of the range's FROM_DATE, or the next year when they come before it.
         /// </summary>
         public static decimal FindTemplateVersion(decimal stKey, DateTime date, ScheduleTemplate st)
         {
@@ -527,8 +530,10 @@ namespace SchedulingClientAdapter
                         }
                     }
 
-                    // Both ends are inclusive. A range whose TO_DATE is in a later year than
-                    // FROM_DATE is still tested against the FROM_DATE year.
+                    // A month and day before FROM_DATE's fall in the next year, so a range that runs
+                    // from December into January holds its January dates. Both ends are inclusive.
+                    if (dateToCheckWithYearAdjust.CompareTo(fromDate) < 0)
+                        dateToCheckWithYearAdjust = dateToCheckWithYearAdjust.AddYears(1);
                     if (dateToCheckWithYearAdjust.CompareTo(fromDate) >= 0 && dateToCheckWithYearAdjust.CompareTo(toDate) <= 0)
                     {
                         return versionKey;
@@ -734,7 +739,11 @@ namespace SchedulingClientAdapter
                         AvlIncToIterate.EndTime = exceptionToAssignment.StartTime;
 
                         TempAvilIndcList.Add(AvlIncToIterate);
-                        TempAvilIndcList.Add(exceptionToAssignment);
+                        if (!hasAssignedException)
+                        {
+                            hasAssignedException = true;
+                            TempAvilIndcList.Add(exceptionToAssignment);
+                        }
                         TempAvilIndcList.Add(DividedAvilIndc);
                     }
                     // no correlation in time at all, add it as is

@@ -97,11 +97,20 @@ namespace SchedulingClientAdapter.Tests
             template.SCHEDULE_TEMPLATE_VERSION.Rows.Add(13, 12, "N");
             template.SCHEDULE_VERSION_ENABLED_DATE.Rows.Add(13, new DateTime(2000, 3, 1), new DateTime(2000, 3, 31));
             template.SCHEDULE_TEMPLATE_ITEM.Rows.Add(1300, 13, 1, 1, new DateTime(1999, 1, 1, 9, 0, 0), new DateTime(1999, 1, 1, 10, 0, 0), 4);
+            template.SCHEDULE_TEMPLATE_ITEM.Rows.Add(1301, 13, 1, 0, new DateTime(1999, 1, 1, 11, 0, 0), new DateTime(1999, 1, 1, 12, 0, 0), 5);
+            template.SCHEDULE_TEMPLATE_VERSION.Rows.Add(22, 12, "N");
+            template.SCHEDULE_VERSION_ENABLED_DATE.Rows.Add(22, new DateTime(2000, 12, 1), new DateTime(2001, 1, 31));
 
             Assert.Equal(13, SchedulerHelperClient.FindTemplateVersion(12, Monday, template));
             Assert.Equal(12, SchedulerHelperClient.FindTemplateVersion(12, Monday.AddMonths(1), template));
+            // A range that runs from December into January holds a January date.
+            Assert.Equal(22, SchedulerHelperClient.FindTemplateVersion(12, new DateTime(2031, 1, 6), template));
 
             Assert.Equal("03 09:00-10:00/4", Day(template, Monday, 13));
+            // A staff member's day (scheme -1) takes the items of every scheme, and is kept apart
+            // from a modality's day in the default scheme.
+            Assert.Equal("03 09:00-10:00/4 03 11:00-12:00/5", Day(template, Monday, 13, -1));
+            Assert.Equal("03 11:00-12:00/5", Day(template, Monday, 13, 0));
         }
 
         [Fact]
