@@ -38,8 +38,8 @@ namespace SchedulingClientAdapter
         /// <param name="conflictingItems"></param>
         /// <param name="useStudyModalityPriorities"></param>
         /// <param name="conf"></param>
-        public FullSearchClient(Dictionary<decimal, List<decimal>> ModalityStudyMap, Dictionary<decimal, List<decimal>> modFacilityMap, int MinimuscheduleTemplateSetudyDuration, List<ScheduleAptItem> conflictingItems, bool useStudyModalityPriorities, SystemConfiguration conf)
-            : base(ModalityStudyMap, modFacilityMap, MinimuscheduleTemplateSetudyDuration, useStudyModalityPriorities, conf)
+        public FullSearchClient(Dictionary<decimal, List<decimal>> ModalityStudyMap, Dictionary<decimal, List<decimal>> modFacilityMap, int MinimumStudyDuration, List<ScheduleAptItem> conflictingItems, bool useStudyModalityPriorities, SystemConfiguration conf)
+            : base(ModalityStudyMap, modFacilityMap, MinimumStudyDuration, useStudyModalityPriorities, conf)
         {
             mConflictingItems = conflictingItems;
             mSearchMaxResults = conf.SearchMaxResults;
@@ -53,8 +53,8 @@ namespace SchedulingClientAdapter
         /// <param name="modFacilityMap"></param>
         /// <param name="useStudyModalityPriorities"></param>
         /// <param name="conf"></param>
-        public FullSearchClient(Dictionary<decimal, List<decimal>> ModalityStudyMap, Dictionary<decimal, List<decimal>> modFacilityMap, int MinimuscheduleTemplateSetudyDuration, bool useStudyModalityPriorities, SystemConfiguration conf)
-            : base(ModalityStudyMap, modFacilityMap, MinimuscheduleTemplateSetudyDuration, useStudyModalityPriorities, conf)
+        public FullSearchClient(Dictionary<decimal, List<decimal>> ModalityStudyMap, Dictionary<decimal, List<decimal>> modFacilityMap, int MinimumStudyDuration, bool useStudyModalityPriorities, SystemConfiguration conf)
+            : base(ModalityStudyMap, modFacilityMap, MinimumStudyDuration, useStudyModalityPriorities, conf)
         {
             mSearchMaxResults = conf.SearchMaxResults;
         }

@@ -391,16 +391,16 @@ namespace SchedulingClientAdapter
             ScheduleTemplate mst)
         {
             // get updated copy of last lookup update date
-            DateTime mLastLookupUpdateDate =
+            DateTime lastLookupUpdateDate =
                RISDataStore.getInstance().getLookupTableLastUpdated(mst.DataSetName);
 
             if (internalCacheLogger.IsDebugEnabled)
             {
                 internalCacheLogger.DebugFormat("SchedulerHelperClient - UpdateAvailabilityCache - Stored update date is {0}, latest update date got from r2ds call is {1}",
-                    mStoredLastLookupUpdateDate, mLastLookupUpdateDate);
+                    mStoredLastLookupUpdateDate, lastLookupUpdateDate);
             }
 
-            if (!mLastLookupUpdateDate.Equals(mStoredLastLookupUpdateDate))
+            if (!lastLookupUpdateDate.Equals(mStoredLastLookupUpdateDate))
             {
                 if (internalCacheLogger.IsDebugEnabled)
                 {
@@ -452,7 +452,7 @@ namespace SchedulingClientAdapter
 
                     // The stored date and template copy move forward only with a delta, so a
                     // missing one is asked for again on the next call.
-                    mStoredLastLookupUpdateDate = mLastLookupUpdateDate;
+                    mStoredLastLookupUpdateDate = lastLookupUpdateDate;
                     // The stored copy is replaced only after the deleted keys have been resolved,
                     // because resolving them needs the old rows.
                     mScheduleTemplateItemTable = mst;
