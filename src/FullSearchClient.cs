@@ -219,7 +219,7 @@ namespace SchedulingClientAdapter
             if (seriesKey == -1)        
                 return null;
             // studySeriesKey(e.g. "NECK AORTA") - key for list of sps codes (e.g. CT000385: CT CTA NECK SOFT TISSUES,....)
-            return ((VDSSS.STUDY_SERIES_ITEMDataTable)studySeries.STUDY_SERIES_ITEM).Select(studySeries.STUDY_SERIES_ITEM.STUDY_SERIES_KEYColumn.ColumnName + "=" + seriesKey.ToString(), studySeries.STUDY_SERIES_ITEM.SEQUENCE_IDColumn.ColumnName).ToArray();
+            return studySeries.STUDY_SERIES_ITEM.Select(studySeries.STUDY_SERIES_ITEM.STUDY_SERIES_KEYColumn.ColumnName + "=" + seriesKey.ToString(), studySeries.STUDY_SERIES_ITEM.SEQUENCE_IDColumn.ColumnName).ToArray();
         }
 
         /// <summary>
@@ -411,8 +411,7 @@ namespace SchedulingClientAdapter
                 }
                 // Indexing [0] throws if no MODALITY row has this key, so every key passed must
                 // exist in the modality set.
-                DataRow d = (modalityDS.MODALITY.Select(String.Format("{0} = {1}", modalityDS.MODALITY.MODALITY_KEYColumn.ColumnName, modalityKey)) as VDSMl.MODALITYRow[])[0];
-                VDSMl.MODALITYRow currentRow = (VDSMl.MODALITYRow)d;
+                VDSMl.MODALITYRow currentRow = (modalityDS.MODALITY.Select(String.Format("{0} = {1}", modalityDS.MODALITY.MODALITY_KEYColumn.ColumnName, modalityKey)) as VDSMl.MODALITYRow[])[0];
                 if (!currentRow.IsRESOURCE_LOCATION_KEYNull())
                 {
                     ModalityLocationCache[modalityKey] = currentRow.RESOURCE_LOCATION_KEY;
@@ -539,7 +538,7 @@ namespace SchedulingClientAdapter
 
         protected override List<List<decimal[]>> GetSortedSharedModalities(List<List<decimal>> facilityList, SPSIdentifier[] spsCodes, decimal SchedulingGroupKey, DataSet modalityScheduleGroupSet)
         {
-            if ((log4netLogger.IsDebugEnabled)) log4netLogger.Debug("FullSearchClient GetSortedSharedModalities");
+            if (log4netLogger.IsDebugEnabled) log4netLogger.Debug("FullSearchClient GetSortedSharedModalities");
             List<List<decimal[]>> modalityKeyLists = new List<List<decimal[]>>();
             ModalityScheduleGroup modalityScheduleGroup = (ModalityScheduleGroup)modalityScheduleGroupSet;
             decimal[] spsCodesKeys = spsCodes.Select(val => val.SPS_CODE_KEY).ToArray();
@@ -552,7 +551,7 @@ namespace SchedulingClientAdapter
             foreach (decimal modality in orderedModalityKeys)
             {
                 List<ModalityScheduleGroup.MODALITY_SCHEDULERow> modalityScheduleRows;
-                if ((IncludeManualOnlyModalities))
+                if (IncludeManualOnlyModalities)
                 {
                     modalityScheduleRows = tempModalityScheduleRows.Where(row => spsCodesKeys.Contains(row.SPS_CODE_KEY) && modality == row.MODALITY_KEY).ToList();
                 }
@@ -574,7 +573,7 @@ namespace SchedulingClientAdapter
             // share a group.
             groupedSortedModalities = groupedSortedModalities.OrderBy(a => a.Key).ToList();
 
-            if ((log4netLogger.IsDebugEnabled))
+            if (log4netLogger.IsDebugEnabled)
             {
                 // Errors in this debug logging are caught so they cannot stop the search.
                 try
@@ -636,13 +635,13 @@ namespace SchedulingClientAdapter
         {
             if (personKeys == null || personKeys.Count == 0)
             {
-                if ((log4netLogger.IsErrorEnabled)) log4netLogger.Error("FullSearch CreateResourcesCombinations() personKeys list is null empty");
+                if (log4netLogger.IsErrorEnabled) log4netLogger.Error("FullSearch CreateResourcesCombinations() personKeys list is null empty");
                 // A null result, rather than an empty array, signals that there are no resources
                 // to prioritise.
                 return null;
             }
             
-            if ((log4netLogger.IsDebugEnabled)) log4netLogger.Debug(String.Format("FullSearch CreateResourcesCombinations() spsCodeKey = {0}, personKeys = {1}, modalityResourceLocation = {2}", spsCodeKey, String.Join(", ", personKeys), modalityResourceLocation)); 
+            if (log4netLogger.IsDebugEnabled) log4netLogger.Debug(String.Format("FullSearch CreateResourcesCombinations() spsCodeKey = {0}, personKeys = {1}, modalityResourceLocation = {2}", spsCodeKey, String.Join(", ", personKeys), modalityResourceLocation)); 
 
             if (ResourcePrioritiesCache == null)
             {
@@ -686,7 +685,7 @@ namespace SchedulingClientAdapter
             // Default action to be taken in case resource priorities are missing
             if (resourceIdentifiersArr.Length != personKeys.Count)
             {
-                if ((log4netLogger.IsErrorEnabled)) log4netLogger.Error("FullSearch CreateResourcesCombinations() could not find priorities for all the validated resources");
+                if (log4netLogger.IsErrorEnabled) log4netLogger.Error("FullSearch CreateResourcesCombinations() could not find priorities for all the validated resources");
                 return null;
             }
 

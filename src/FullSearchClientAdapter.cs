@@ -199,9 +199,9 @@ namespace SchedulingClientAdapter {
 					AvailabilityIndicator ai = (AvailabilityIndicator)dataSets.AvailabilityIndicatorSet;
 					// Only indicators with a positive limit go into each dictionary, so an
 					// indicator with no entry has no advance-booking or next-days window.
-					AvailabilityIndicator.AVAILABILITY_INDICATORRow[] aiRows = (AvailabilityIndicator.AVAILABILITY_INDICATORRow[])((DataTable)ai.AVAILABILITY_INDICATOR).Select(ai.AVAILABILITY_INDICATOR.ALLOW_DAYS_IN_ADVANCEColumn.ColumnName + "> 0");
+					AvailabilityIndicator.AVAILABILITY_INDICATORRow[] aiRows = (AvailabilityIndicator.AVAILABILITY_INDICATORRow[])ai.AVAILABILITY_INDICATOR.Select(ai.AVAILABILITY_INDICATOR.ALLOW_DAYS_IN_ADVANCEColumn.ColumnName + "> 0");
 					Dictionary<decimal, decimal> aiDictDaysInAdvance = aiRows.ToDictionary(row => row.AVAILABILITY_INDICATOR_KEY, row => row.ALLOW_DAYS_IN_ADVANCE);
-					aiRows = (AvailabilityIndicator.AVAILABILITY_INDICATORRow[])((DataTable)ai.AVAILABILITY_INDICATOR).Select(ai.AVAILABILITY_INDICATOR.ALLOW_N_NEXT_DAYSColumn.ColumnName + "> 0");
+					aiRows = (AvailabilityIndicator.AVAILABILITY_INDICATORRow[])ai.AVAILABILITY_INDICATOR.Select(ai.AVAILABILITY_INDICATOR.ALLOW_N_NEXT_DAYSColumn.ColumnName + "> 0");
 					Dictionary<decimal, decimal> aiDictNextDays = aiRows.ToDictionary(row => row.AVAILABILITY_INDICATOR_KEY, row => row.ALLOW_N_NEXT_DAYS);
 
 					decimal templateVersionKey = SchedulerHelperClient.FindTemplateVersion(scheduleTemplateKey, CurrDate, (ScheduleTemplate)dataSets.ScheduleTemplateSet);
@@ -226,13 +226,13 @@ namespace SchedulingClientAdapter {
 			// Exceptions without a scheduling group apply to every group; the rest must match the
 			// group as well as modality, scheme, SPS code and date.
 			IEnumerable<decimal> scheduleExceptions =
-				from ScheduleException.SCHEDULE_EXCEPTIONRow row in (IEnumerable)scheduleExceptionSet.SCHEDULE_EXCEPTION
+				from ScheduleException.SCHEDULE_EXCEPTIONRow row in scheduleExceptionSet.SCHEDULE_EXCEPTION
 				where (row.MODALITY == Modality && row.SCHEDULE_SCHEME_KEY == Schema && (row.IsSCHEDULE_GROUP_KEYNull() || row.SCHEDULE_GROUP_KEY == SchedulingGroup) && CurrDate.Date == row.EXCEPTION_DATE && row.SPS_CODE_KEY == SPSCode)
 				select row.SCHEDULE_EXCEPTION_KEY;
 			IEnumerable<DataRow> exceptionItems =
-				from ScheduleException.SCHEDULE_EXCEPTION_ITEMRow itemRow in (IEnumerable)scheduleExceptionSet.SCHEDULE_EXCEPTION_ITEM
+				from ScheduleException.SCHEDULE_EXCEPTION_ITEMRow itemRow in scheduleExceptionSet.SCHEDULE_EXCEPTION_ITEM
 				where scheduleExceptions.Contains(itemRow.SCHEDULE_EXCEPTION_KEY)
-				select (DataRow)itemRow;
+				select itemRow;
 
 			return exceptionItems.ToArray();
 		}
@@ -283,9 +283,9 @@ namespace SchedulingClientAdapter {
 				ResourceAvailableException dr = (ResourceAvailableException)dataSets.ResourceAvailableException;
 				DataRow[] dayExceptions = dr.RESOURCE_AVAILABLE_EXCEPTION.Select("" + dr.RESOURCE_AVAILABLE_EXCEPTION.PERSON_KEYColumn.ColumnName + " = " + resourcePersonKey + spsClause + " and (('" + CurrDate + "' <= " + dr.RESOURCE_AVAILABLE_EXCEPTION.FROM_DATEColumn.ColumnName + " and '" + CurrDate.AddDays(1) + "' >= " + dr.RESOURCE_AVAILABLE_EXCEPTION.FROM_DATEColumn.ColumnName + ") or ('" + CurrDate + "' <= " + dr.RESOURCE_AVAILABLE_EXCEPTION.TO_DATEColumn.ColumnName + " and '" + CurrDate.AddDays(1) + "' >= " + dr.RESOURCE_AVAILABLE_EXCEPTION.TO_DATEColumn.ColumnName + ") or ('" + CurrDate + "' <= " + dr.RESOURCE_AVAILABLE_EXCEPTION.TO_DATEColumn.ColumnName + " and '" + CurrDate + "' >= " + dr.RESOURCE_AVAILABLE_EXCEPTION.FROM_DATEColumn.ColumnName + "))");
 				AvailabilityIndicator ai = (AvailabilityIndicator)dataSets.AvailabilityIndicatorSet;
-				AvailabilityIndicator.AVAILABILITY_INDICATORRow[] aiRows = (AvailabilityIndicator.AVAILABILITY_INDICATORRow[])((DataTable)ai.AVAILABILITY_INDICATOR).Select(ai.AVAILABILITY_INDICATOR.ALLOW_DAYS_IN_ADVANCEColumn.ColumnName + "> 0");
+				AvailabilityIndicator.AVAILABILITY_INDICATORRow[] aiRows = (AvailabilityIndicator.AVAILABILITY_INDICATORRow[])ai.AVAILABILITY_INDICATOR.Select(ai.AVAILABILITY_INDICATOR.ALLOW_DAYS_IN_ADVANCEColumn.ColumnName + "> 0");
 				Dictionary<decimal, decimal> aiDictDaysInAdvance = aiRows.ToDictionary(row => row.AVAILABILITY_INDICATOR_KEY, row => row.ALLOW_DAYS_IN_ADVANCE);
-				aiRows = (AvailabilityIndicator.AVAILABILITY_INDICATORRow[])((DataTable)ai.AVAILABILITY_INDICATOR).Select(ai.AVAILABILITY_INDICATOR.ALLOW_N_NEXT_DAYSColumn.ColumnName + "> 0");
+				aiRows = (AvailabilityIndicator.AVAILABILITY_INDICATORRow[])ai.AVAILABILITY_INDICATOR.Select(ai.AVAILABILITY_INDICATOR.ALLOW_N_NEXT_DAYSColumn.ColumnName + "> 0");
 				Dictionary<decimal, decimal> aiDictNextDays = aiRows.ToDictionary(row => row.AVAILABILITY_INDICATOR_KEY, row => row.ALLOW_N_NEXT_DAYS);
 
 				decimal templateVersionKey = SchedulerHelperClient.FindTemplateVersion(scheduleTemplateKey, CurrDate, (ScheduleTemplate)dataSets.ScheduleTemplateSet);

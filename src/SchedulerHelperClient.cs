@@ -246,21 +246,19 @@ namespace SchedulingClientAdapter
                     TemplateVer, Schema);
             }
 
-            DataRow[] itemArray = null;
-
             CacheKeyHelper cacheKey = new CacheKeyHelper { Day = Day, TemplateVer = TemplateVer, Schema = Schema };
 
             //When Schema is -1, the cache key uses the scheme configured in scheduleTemplateDefaultScheme
             //of the system configuration, marked as a resource key so that it keeps apart from a
             //modality's items in that scheme.
-            if (Schema.Equals((decimal)-1))
+            if (Schema.Equals(decimal.MinusOne))
             {
                 if (internalCacheLogger.IsDebugEnabled)
                 {
                     internalCacheLogger.Debug("SchedulerHelperClient - GetTemplateItems - Schema is -1, changing it to the value in config scheduleTemplateDefaultScheme");
                 }
 
-                decimal schemaKey = (decimal)((Velneto.RISr2.Configuration.SystemConfiguration)GUIConfiguration.getInstance()).scheduleTemplateDefaultScheme;
+                decimal schemaKey = GUIConfiguration.getInstance().scheduleTemplateDefaultScheme;
                 cacheKey.Schema = schemaKey;
                 cacheKey.ForResources = true;
             }
@@ -284,7 +282,7 @@ namespace SchedulingClientAdapter
             DataRowView[] dataRowViewItems = null;
 
             // if the Schema is -1 then use the resource template items.
-            if (Schema == (decimal)-1)
+            if (Schema == decimal.MinusOne)
             {
                 dataRowViewItems = templateItemsForResource.FindRows(new Object[] { TemplateVer, Day });
             }
@@ -590,13 +588,13 @@ namespace SchedulingClientAdapter
                 {
                     int dayscanscheduleinadvance = (int)Date.Date.Subtract(DateTime.Now.Date).TotalDays;
                     if (dayscanscheduleinadvance >= allowNextDays[tempEntryAvaiabilityIndicator])
-                        tempEntryAvaiabilityIndicator = (decimal)conf.DefUnAvailIndKey;
+                        tempEntryAvaiabilityIndicator = conf.DefUnAvailIndKey;
                 }
                 else if (allowedDaysInAdvance.ContainsKey(tempEntryAvaiabilityIndicator))
                 {
                     int dayscanscheduleinadvance = (int)Date.Date.Subtract(DateTime.Now.Date).TotalDays;
                     if (dayscanscheduleinadvance >= allowedDaysInAdvance[tempEntryAvaiabilityIndicator])
-                        tempEntryAvaiabilityIndicator = (decimal)conf.DefAvailIndKey;
+                        tempEntryAvaiabilityIndicator = conf.DefAvailIndKey;
                 }
 
                 ScheduleAvailibiltyIndicator sai = new ScheduleAvailibiltyIndicator();
@@ -800,7 +798,7 @@ namespace SchedulingClientAdapter
                 // Minutes since midnight of the appointment's own start date, from 0 to 1439,
                 // which fits the 720-byte signature at two minutes per byte.
                 int start = (int)(item.StartTime - item.StartTime.Date).TotalMinutes;
-                int end = start + (int)item.Duration;
+                int end = start + item.Duration;
 
                 int startIndex = start / 2;
                 // Rounds the end up so an odd end minute still reaches its half-filled byte, and
